@@ -13,10 +13,10 @@ using Timer = System.Windows.Forms.Timer;
 namespace NekoSoundPad {
 
   internal class App : Form {
-    static readonly Color AMBER = Color.FromArgb(245, 158, 11);
+    internal static readonly Color AMBER = Color.FromArgb(245, 158, 11);
     static readonly Color CREAM = Color.FromArgb(255, 250, 242);
-    static readonly Color INK = Color.FromArgb(34, 34, 34);
-    static readonly Color GRAY = Color.FromArgb(140, 130, 120);
+    internal static readonly Color INK = Color.FromArgb(34, 34, 34);
+    internal static readonly Color GRAY = Color.FromArgb(140, 130, 120);
     const string FILTER = "音のファイル|*.mp3;*.wav;*.wma;*.mid;*.midi|すべて|*.*";
     readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NekoSoundPad");
     List<Pad> pads = Logic.Blank(Logic.CELLS * Logic.MAX_PAGES);
