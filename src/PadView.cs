@@ -45,7 +45,7 @@ namespace NekoSoundPad {
           using (var b = new SolidBrush(App.INK)) g.DrawString("▶ " + left, Font, b, new Rectangle(0, 6, Width - 8, Height), new StringFormat { Alignment = StringAlignment.Far });
         }
       }
-      using (var b = new SolidBrush(App.INK)) g.DrawString(Logic.KEYS[cell].ToString(), bold, b, 4, 3);
+      using (var b = new SolidBrush(App.INK)) g.DrawString(Logic.KEYS[cell].ToString(), bold, b, 7, 6);
     }
 
     protected override void OnMouseDown(MouseEventArgs e) {
