@@ -25,6 +25,7 @@ namespace NekoSoundPad {
     bool global = false, restartOnPress = false;
     readonly PadView[] views = new PadView[Logic.CELLS];
     FlowLayoutPanel tabs;
+    Font bold;
     TrackBar vol;
     Label status, volLbl;
     Timer tick, toast;
@@ -63,6 +64,7 @@ namespace NekoSoundPad {
     public App() {
       Text = "ネコ効果音ボード";
       Font = new Font("Yu Gothic UI", 9.5f);
+      bold = new Font(Font, FontStyle.Bold);
       BackColor = CREAM;
       ClientSize = new Size(620, 560);
       MinimumSize = new Size(600, 440);
@@ -118,8 +120,12 @@ namespace NekoSoundPad {
       vol.ValueChanged += (s, e) => {
         master = vol.Value; volLbl.Text = "音量 " + master;
         // A master volume change is applied at once to every playing voice, including one in
-        // mid-fade.
-        foreach (var kv in voices) SetVol(kv.Value.Alias, Logic.MciVolume(pads[kv.Key].Volume, master));
+        // mid-fade, and kept as its steady volume and as the target of a fade-in.
+        foreach (var kv in voices) {
+          var v = kv.Value; v.Vol = Logic.MciVolume(pads[kv.Key].Volume, master);
+          if (v.FadeLen > 0 && !v.StopAfter) v.To = v.Vol;
+          SetVol(v.Alias, v.Vol);
+        }
         SaveAll();
       };
       volLbl = new Label { AutoSize = false, Width = 72, Height = 28, TextAlign = ContentAlignment.MiddleRight, Margin = new Padding(0), ForeColor = GRAY };
@@ -167,11 +173,12 @@ namespace NekoSoundPad {
 
     // ---------------------------------------------- ページ
     void Tabs() {
-      tabs.SuspendLayout(); tabs.Controls.Clear();
+      tabs.SuspendLayout();
+      foreach (var c in tabs.Controls.Cast<Control>().ToList()) c.Dispose();   // Clear alone keeps each old button's window
       for (int i = 0; i < pages; i++) {
         int k = i;
         var b = Btn(pageNames[i], (s, e) => { page = k; Tabs(); Show0(); });
-        b.Font = new Font(Font, i == page ? FontStyle.Bold : FontStyle.Regular);
+        b.Font = i == page ? bold : Font;
         if (i == page) { b.BackColor = AMBER; b.ForeColor = Color.White; }
         int playing = voices.Keys.Count(x => x / Logic.CELLS == i);
         if (playing > 0 && i != page) b.Text += " ♪";
@@ -447,7 +454,7 @@ namespace NekoSoundPad {
         vm.DropDownItems.Add(new ToolStripMenuItem(v + "%", null, (s, e) => {
           // The closure holds the Pad object p, so if the slot is replaced while this menu is
           // open, the change goes to the old object.
-          p.Volume = v; if (voices.TryGetValue(idx, out Voice x)) { x.Vol = Logic.MciVolume(v, master); SetVol(x.Alias, x.Vol); }
+          p.Volume = v; if (voices.TryGetValue(idx, out Voice x)) { x.Vol = Logic.MciVolume(v, master); if (x.FadeLen > 0 && !x.StopAfter) x.To = x.Vol; SetVol(x.Alias, x.Vol); }
           views[cell].Invalidate(); SaveAll();
         }) { Checked = p.Volume == v });
       }
@@ -506,8 +513,10 @@ namespace NekoSoundPad {
     // 既定はこの場所。起動時に board.txt を渡すと、そのファイル（のある場所）を使う
     public static string BoardArg;
     string Store { get { return BoardArg ?? Path.Combine(dir, "board.txt"); } }
+    bool unread;   // 読めなかったボードのファイルは、ボードを開き直すまで上書きしない
 
     void SaveAll() {
+      if (unread) return;
       try {
         Directory.CreateDirectory(Path.GetDirectoryName(Store));
         // When a board file was passed at start, its folder is given to Logic.Save as the base
@@ -527,6 +536,7 @@ namespace NekoSoundPad {
       StartPosition = FormStartPosition.CenterScreen;   // ボードのファイルの窓の位置より先に決める
       try {
         if (!File.Exists(Store)) return;
+        unread = true;
         string txt = File.ReadAllText(Store, Encoding.UTF8);
         Apply(Logic.Load(txt, Path.GetDirectoryName(Store)));
         // 窓の位置は、ボードのファイルに入っている場合がある（空のパソコンで前回の位置に戻すため）
@@ -551,6 +561,7 @@ namespace NekoSoundPad {
 
     void Apply(Logic.Doc d) {
       if (d == null) return;
+      unread = false;
       pads = d.Pads; pages = d.Pages; master = d.Master; fadeMs = d.FadeMs; pageNames = d.PageNames;
       // The current page is pulled back inside the loaded page count.
       page = Math.Min(page, pages - 1);
@@ -584,7 +595,7 @@ namespace NekoSoundPad {
       foreach (ToolStripMenuItem i in ((ToolStripMenuItem)globalItem.OwnerItem).DropDownItems.OfType<ToolStripMenuItem>().Where(x => x.Text == "フェードの長さ").SelectMany(x => x.DropDownItems.OfType<ToolStripMenuItem>()))
         i.Checked = (int)i.Tag == fadeMs;
     }
-    void Hint() { status.Text = pads.All(p => p.IsEmpty) ? "音のファイル（mp3・wav など）を、ここにドラッグしてください" : "キーで鳴らす・Esc で全部止める・Space でフェード・右クリックで設定"; }
+    void Hint() { status.Text = unread ? "ボードのファイルを読めませんでした。上書きしないよう、保存はしません" : pads.All(p => p.IsEmpty) ? "音のファイル（mp3・wav など）を、ここにドラッグしてください" : "キーで鳴らす・Esc で全部止める・Space でフェード・右クリックで設定"; }
     void Toast(string t) { status.Text = t; toast.Stop(); toast.Start(); }
 
     // ---------------------------------------------- メモリ

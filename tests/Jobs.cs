@@ -20,6 +20,10 @@ namespace NekoSoundPad.Tests {
       Assert.Equal(Path.Combine(Dir, "snd", "a.wav"), app.PadAt(0).File);
       Assert.Equal(80, Field<TrackBar>("vol").Value);
       Assert.Equal("キーで鳴らす・Esc で全部止める・Space でフェード・右クリックで設定", Status);
+      app.Close();
+      File.WriteAllText(BoardFile, "メモ");
+      Start().Close();
+      Assert.Equal("メモ", Saved);
     }
 
     [Fact]
@@ -95,7 +99,9 @@ namespace NekoSoundPad.Tests {
       Drop(Wav("a.wav", 5000));
       Click(0);
       var tabs = Field<FlowLayoutPanel>("tabs");
-      tabs.Controls.OfType<Button>().Single(b => b.Text == "＋").PerformClick();
+      var plus = tabs.Controls.OfType<Button>().Single(b => b.Text == "＋");
+      plus.PerformClick();
+      Assert.True(plus.IsDisposed);
       Assert.Equal(Logic.CELLS, app.IdxOf(0));
       Assert.Equal("1 ♪", tabs.Controls[0].Text);
       Key(Keys.PageUp);
