@@ -56,6 +56,8 @@ namespace NekoSoundPad {
       return mciSendString(cmd, r, r.Capacity, IntPtr.Zero) != 0 ? null : r.ToString();
     }
     static void SetVol(string a, int v) { Mci("setaudio " + a + " volume to " + v); }
+    // A voice's new steady volume is also where a fade-in under way now ends.
+    static void SetVoiceVol(Voice v, int vol) { v.Vol = vol; if (v.FadeLen > 0 && !v.StopAfter) v.To = vol; SetVol(v.Alias, vol); }
 
     // ---------------------------------------------- グローバルホットキー
     [DllImport("user32.dll")] static extern bool RegisterHotKey(IntPtr h, int id, uint mod, uint vk);
@@ -121,11 +123,7 @@ namespace NekoSoundPad {
         master = vol.Value; volLbl.Text = "音量 " + master;
         // A master volume change is applied at once to every playing voice, including one in
         // mid-fade, and kept as its steady volume and as the target of a fade-in.
-        foreach (var kv in voices) {
-          var v = kv.Value; v.Vol = Logic.MciVolume(pads[kv.Key].Volume, master);
-          if (v.FadeLen > 0 && !v.StopAfter) v.To = v.Vol;
-          SetVol(v.Alias, v.Vol);
-        }
+        foreach (var kv in voices) SetVoiceVol(kv.Value, Logic.MciVolume(pads[kv.Key].Volume, master));
         SaveAll();
       };
       volLbl = new Label { AutoSize = false, Width = 72, Height = 28, TextAlign = ContentAlignment.MiddleRight, Margin = new Padding(0), ForeColor = GRAY };
@@ -454,7 +452,7 @@ namespace NekoSoundPad {
         vm.DropDownItems.Add(new ToolStripMenuItem(v + "%", null, (s, e) => {
           // The closure holds the Pad object p, so if the slot is replaced while this menu is
           // open, the change goes to the old object.
-          p.Volume = v; if (voices.TryGetValue(idx, out Voice x)) { x.Vol = Logic.MciVolume(v, master); if (x.FadeLen > 0 && !x.StopAfter) x.To = x.Vol; SetVol(x.Alias, x.Vol); }
+          p.Volume = v; if (voices.TryGetValue(idx, out Voice x)) SetVoiceVol(x, Logic.MciVolume(v, master));
           views[cell].Invalidate(); SaveAll();
         }) { Checked = p.Volume == v });
       }
