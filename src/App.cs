@@ -154,7 +154,7 @@ namespace NekoSoundPad {
 
       LoadAll();
       vol.Value = master; volLbl.Text = "音量 " + master;
-      Tabs(); Show0(); Hint();
+      Tabs(); Redraw(); Hint();
       // On closing, the board is saved, hotkeys are released and every open MCI alias is closed.
       FormClosing += (s, e) => { SaveAll(); Hotkeys(true); foreach (var v in voices.Values) Mci("close " + v.Alias); };
       // Hotkeys need a window handle, so they are registered only after the form is shown.
@@ -175,7 +175,7 @@ namespace NekoSoundPad {
       foreach (var c in tabs.Controls.Cast<Control>().ToList()) c.Dispose();   // Clear alone keeps each old button's window
       for (int i = 0; i < pages; i++) {
         int k = i;
-        var b = Btn(pageNames[i], (s, e) => { page = k; Tabs(); Show0(); });
+        var b = Btn(pageNames[i], (s, e) => { page = k; Tabs(); Redraw(); });
         b.Font = i == page ? bold : Font;
         if (i == page) { b.BackColor = AMBER; b.ForeColor = Color.White; }
         int playing = voices.Keys.Count(x => x / Logic.CELLS == i);
@@ -184,7 +184,7 @@ namespace NekoSoundPad {
         tabs.Controls.Add(b);
       }
       if (pages < Logic.MAX_PAGES)
-        tabs.Controls.Add(Btn("＋", (s, e) => { pages++; page = pages - 1; Tabs(); Show0(); SaveAll(); }));
+        tabs.Controls.Add(Btn("＋", (s, e) => { pages++; page = pages - 1; Tabs(); Redraw(); SaveAll(); }));
       tabs.ResumeLayout();
     }
 
@@ -195,7 +195,7 @@ namespace NekoSoundPad {
       if (t != null) { pageNames[i] = t.Length > 0 ? t.Replace("|", "｜") : (i + 1).ToString(); Tabs(); SaveAll(); }
     }
 
-    void Show0() { foreach (var v in views) v.Invalidate(); }
+    void Redraw() { foreach (var v in views) v.Invalidate(); }
     int Idx(int cell) { return page * Logic.CELLS + cell; }
 
     // ---------------------------------------------- 再生
@@ -311,10 +311,10 @@ namespace NekoSoundPad {
       if (k == Keys.Space) { StopAll(true); Toast("フェードして止めます"); return true; }
       // Adding pages - 1 instead of subtracting keeps the modulo non-negative: with 3 pages on
       // page 0, PageUp gives (0 + 2) % 3 = 2.
-      if (k == Keys.Next || k == Keys.Prior) { page = (page + (k == Keys.Next ? 1 : pages - 1)) % pages; Tabs(); Show0(); return true; }
+      if (k == Keys.Next || k == Keys.Prior) { page = (page + (k == Keys.Next ? 1 : pages - 1)) % pages; Tabs(); Redraw(); return true; }
       if ((k & Keys.Control) == Keys.Control && (k & Keys.KeyCode) >= Keys.D1 && (k & Keys.KeyCode) <= Keys.D9) {
         // Ctrl+digit beyond the existing pages is swallowed without changing the page.
-        int p = (k & Keys.KeyCode) - Keys.D1; if (p < pages) { page = p; Tabs(); Show0(); } return true;
+        int p = (k & Keys.KeyCode) - Keys.D1; if (p < pages) { page = p; Tabs(); Redraw(); } return true;
       }
       return base.ProcessCmdKey(ref msg, k);
     }
@@ -391,7 +391,7 @@ namespace NekoSoundPad {
       // Pages grow to reach the highest filled slot: a sound placed at index 37 with 16 cells per
       // page gives 37 / 16 + 1 = 3 pages.
       if (n > 0) { pages = Math.Max(pages, added.Where(i => i >= 0).Max() / Logic.CELLS + 1); Tabs(); }
-      Show0(); SaveAll();
+      Redraw(); SaveAll();
       Toast(n + " 個の音を入れました" + (full > 0 ? "（" + full + " 個はボタンが足りません）" : "") + (skipped > 0 ? "（音でないファイル " + skipped + " 個は飛ばしました）" : ""));
     }
 
@@ -418,7 +418,7 @@ namespace NekoSoundPad {
       // different pad.
       Stop(fromIdx, false); Stop(to, false);
       var tmp = pads[fromIdx]; pads[fromIdx] = pads[to]; pads[to] = tmp;
-      Show0(); SaveAll();
+      Redraw(); SaveAll();
     }
 
     void PickOne(int idx) {
@@ -436,7 +436,7 @@ namespace NekoSoundPad {
       // Each pad is stopped before it is replaced, so no voice outlives the pad it was started
       // for.
       for (int k = 0; k < Logic.CELLS; k++) { Stop(Idx(k), false); pads[Idx(k)] = new Pad(); }
-      Show0(); SaveAll();
+      Redraw(); SaveAll();
     }
 
     public void PadMenu(int cell, Point at, Control c) {
@@ -519,10 +519,10 @@ namespace NekoSoundPad {
         Directory.CreateDirectory(Path.GetDirectoryName(Store));
         // When a board file was passed at start, its folder is given to Logic.Save as the base
         // folder for file paths.
-        string exe = BoardArg != null ? Path.GetDirectoryName(Store) : null;
+        string baseDir = BoardArg != null ? Path.GetDirectoryName(Store) : null;
         // The opt line is appended after the Logic.Save text and holds global, restart, TopMost
         // and window bounds in that order, as LoadAll reads them.
-        File.WriteAllText(Store, Logic.Save(pads, pages, master, fadeMs, pageNames, exe)
+        File.WriteAllText(Store, Logic.Save(pads, pages, master, fadeMs, pageNames, baseDir)
           + "opt\t" + (global ? 1 : 0) + "\t" + (restartOnPress ? 1 : 0) + "\t" + (TopMost ? 1 : 0)
           + "\t" + Left + "\t" + Top + "\t" + Width + "\t" + Height + "\n", Encoding.UTF8);
       } catch (Exception) { Toast("ボードを保存できませんでした"); }
@@ -579,7 +579,7 @@ namespace NekoSoundPad {
         try { doc = Logic.Load(File.ReadAllText(d.FileName, Encoding.UTF8), Path.GetDirectoryName(d.FileName)); } catch (Exception) { }
         if (doc == null) { Toast("ネコ効果音ボードのファイルではありません"); return; }
         // Voices are stopped before Apply, because they are keyed by index into the old pad list.
-        StopAll(false); Apply(doc); vol.Value = master; Tabs(); Show0(); SaveAll();
+        StopAll(false); Apply(doc); vol.Value = master; Tabs(); Redraw(); SaveAll();
         int missing = pads.Count(p => !p.IsEmpty && !File.Exists(p.File));
         Toast("開きました" + (missing > 0 ? "（" + missing + " 個の音が見つかりません）" : ""));
       }
