@@ -89,10 +89,8 @@ namespace NekoSoundPad {
         restartOnPress = !restartOnPress; SaveAll(); Ticks();
       });
       var mnuFade = new ToolStripMenuItem("フェードの長さ");
-      foreach (int f in new[] { 0, 500, 1500, 3000, 5000 }) {
-        int ff = f;
-        mnuFade.DropDownItems.Add(new ToolStripMenuItem(f == 0 ? "なし" : (f / 1000.0) + " 秒", null, (s, e) => { fadeMs = ff; SaveAll(); Ticks(); }) { Tag = f });
-      }
+      foreach (int f in new[] { 0, 500, 1500, 3000, 5000 })
+        mnuFade.DropDownItems.Add(new ToolStripMenuItem(f == 0 ? "なし" : (f / 1000.0) + " 秒", null, (s, e) => { fadeMs = f; SaveAll(); Ticks(); }) { Tag = f });
       topItem = new ToolStripMenuItem("いつも手前に表示", null, (s, e) => { TopMost = !TopMost; SaveAll(); Ticks(); });
       mnuSet.DropDownItems.AddRange(new ToolStripItem[] { globalItem, restartItem, mnuFade, topItem });
       mnuSet.DropDownOpening += (s, e) => Ticks();
@@ -354,8 +352,8 @@ namespace NekoSoundPad {
       // Modifiers are MOD_ALT | MOD_CONTROL | MOD_NOREPEAT, so a held chord fires once; a failed
       // registration is counted, not retried, and hotOn is set anyway so the next call unregisters
       // all ids.
-      for (int i = 0; i < Logic.CELLS; i++) if (!RegisterHotKey(Handle, 100 + i, (uint)(0x0001 | 0x0002 | 0x4000), Logic.KEYS[i])) hotFail++;
-      if (!RegisterHotKey(Handle, 116, (uint)(0x0001 | 0x0002 | 0x4000), 0x1B)) hotFail++;   // Ctrl+Alt+Esc
+      for (int i = 0; i < Logic.CELLS; i++) if (!RegisterHotKey(Handle, 100 + i, 0x0001 | 0x0002 | 0x4000, Logic.KEYS[i])) hotFail++;
+      if (!RegisterHotKey(Handle, 116, 0x0001 | 0x0002 | 0x4000, 0x1B)) hotFail++;   // Ctrl+Alt+Esc
       hotOn = true;
       Toast(hotFail == 0 ? "Ctrl+Alt+キーで、ほかのアプリからも鳴らせます（Ctrl+Alt+Esc で全部止める）" : hotFail + " 個のキーはほかのアプリが使っているため効きません");
     }
@@ -447,8 +445,7 @@ namespace NekoSoundPad {
 
       m.Items.Add("名前を変える…", null, (s, e) => { string t = Ask("ボタンの名前（空にするとファイル名）", p.Name); if (t != null) { p.Name = t; views[cell].Invalidate(); SaveAll(); } });
       var vm = new ToolStripMenuItem("音量 " + p.Volume + "%");
-      foreach (int v2 in new[] { 100, 80, 60, 40, 20 }) {
-        int v = v2;
+      foreach (int v in new[] { 100, 80, 60, 40, 20 }) {
         vm.DropDownItems.Add(new ToolStripMenuItem(v + "%", null, (s, e) => {
           // The closure holds the Pad object p, so if the slot is replaced while this menu is
           // open, the change goes to the old object.
