@@ -129,7 +129,7 @@ namespace NekoSoundPad {
       top.Controls.Add(tabs); top.Controls.Add(right);
 
       // ---- 中：ボタンの並び
-      var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 4, Padding = new Padding(6) };
+      var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = Logic.COLS, RowCount = Logic.ROWS, Padding = new Padding(6) };
       for (int c = 0; c < Logic.COLS; c++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25f));
       for (int r = 0; r < Logic.ROWS; r++) grid.RowStyles.Add(new RowStyle(SizeType.Percent, 25f));
       for (int i = 0; i < Logic.CELLS; i++) {
@@ -344,8 +344,8 @@ namespace NekoSoundPad {
 
     // ---------------------------------------------- グローバルホットキー
     void Hotkeys(bool off = false) {
-      // Unregisters ids 100 through 100+CELLS inclusive, which also covers the Ctrl+Alt+Esc id 116
-      // registered below; this matches only while CELLS is 16.
+      // Unregisters ids 100 through 100+CELLS inclusive, which also covers the Ctrl+Alt+Esc id
+      // registered below.
       if (hotOn) { for (int i = 0; i <= Logic.CELLS; i++) UnregisterHotKey(Handle, 100 + i); hotOn = false; }
       if (off || !global || !IsHandleCreated) return;
       hotFail = 0;
@@ -353,7 +353,7 @@ namespace NekoSoundPad {
       // registration is counted, not retried, and hotOn is set anyway so the next call unregisters
       // all ids.
       for (int i = 0; i < Logic.CELLS; i++) if (!RegisterHotKey(Handle, 100 + i, 0x0001 | 0x0002 | 0x4000, Logic.KEYS[i])) hotFail++;
-      if (!RegisterHotKey(Handle, 116, 0x0001 | 0x0002 | 0x4000, 0x1B)) hotFail++;   // Ctrl+Alt+Esc
+      if (!RegisterHotKey(Handle, 100 + Logic.CELLS, 0x0001 | 0x0002 | 0x4000, (uint)Keys.Escape)) hotFail++;   // Ctrl+Alt+Esc
       hotOn = true;
       Toast(hotFail == 0 ? "Ctrl+Alt+キーで、ほかのアプリからも鳴らせます（Ctrl+Alt+Esc で全部止める）" : hotFail + " 個のキーはほかのアプリが使っているため効きません");
     }
