@@ -7,10 +7,10 @@ using Xunit;
 
 namespace NekoSoundPad.Tests {
 
-  /// <summary>One test a job of JOBS.md (J1–J12), through App as the user reaches it.</summary>
+  /// <summary>One test a job, through App as the user reaches it.</summary>
   public class Jobs : Board {
     [Fact]
-    public void J1_StartOpensTheBoardFileGiven() {
+    public void StartOpensTheBoardFileGiven() {
       var pads = Logic.Blank(Logic.CELLS * Logic.MAX_PAGES);
       pads[0] = new Pad { File = Wav(Path.Combine("snd", "a.wav")) };
       File.WriteAllText(BoardFile, Logic.Save(pads, 1, 80, 1500, new string[Logic.MAX_PAGES], Dir));
@@ -27,7 +27,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J2_DroppedFolderFillsEmptyPadsAndPages() {
+    public void DroppedFolderFillsEmptyPadsAndPages() {
       Start();
       for (int i = 0; i < 20; i++) Wav(Path.Combine("kit", "s" + i.ToString("00") + ".wav"));
       File.WriteAllText(Path.Combine(Dir, "memo.txt"), "");
@@ -38,7 +38,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J3_SoundDroppedOnAPadKeepsItsSettings() {
+    public void SoundDroppedOnAPadKeepsItsSettings() {
       Start();
       DropOn(0, new[] { Wav("a.wav") });
       app.PadAt(0).Volume = 60; app.PadAt(0).Mode = PlayMode.Loop;
@@ -52,7 +52,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J4_PressPlaysShowsTimeLeftAndSecondPressStops() {
+    public void PressPlaysShowsTimeLeftAndSecondPressStops() {
       Start();
       Drop(Wav("a.wav", 2500));
       Click(0);
@@ -68,7 +68,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J5_EscStopsAllAndSpaceFadesOut() {
+    public void EscStopsAllAndSpaceFadesOut() {
       Start();
       Drop(Wav("a.wav", 5000), Wav("b.wav", 5000));
       Click(0); Click(1);
@@ -84,7 +84,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J6_MasterVolumeIsKeptInTheBoard() {
+    public void MasterVolumeIsKeptInTheBoard() {
       Start();
       Drop(Wav("a.wav", 5000));
       Click(0);
@@ -94,7 +94,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J7_PagesAddSwitchRenameAndShowWhatPlays() {
+    public void PagesAddSwitchRenameAndShowWhatPlays() {
       Start();
       Drop(Wav("a.wav", 5000));
       Click(0);
@@ -116,7 +116,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J8_PadMenuChangesThePad() {
+    public void PadMenuChangesThePad() {
       Start();
       Drop(Wav("a.wav"));
       Answer("OK", "ねこ");
@@ -133,7 +133,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J9_DraggingAPadOntoAnotherSwapsThem() {
+    public void DraggingAPadOntoAnotherSwapsThem() {
       Start();
       Drop(Wav("a.wav"), Wav("b.wav"));
       DropOn(1, 0);
@@ -141,7 +141,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J10_ClearPageEmptiesOnlyThePageShown() {
+    public void ClearPageEmptiesOnlyThePageShown() {
       Start();
       Drop(Enumerable.Range(0, 17).Select(i => Wav(i + ".wav")).ToArray());
       Answer("Cancel");
@@ -154,7 +154,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J11_SettingsGlobalHotkeysRestartAndTopMost() {
+    public void SettingsGlobalHotkeysRestartAndTopMost() {
       Start();
       Drop(Wav("a.wav", 5000));
       var global = Menu("設定", "ほかのアプリを使っている時も鳴らす（Ctrl+Alt+キー）");
@@ -173,7 +173,7 @@ namespace NekoSoundPad.Tests {
     }
 
     [Fact]
-    public void J12_BoardIsSavedReadAtStartExportedAndImported() {
+    public void BoardIsSavedReadAtStartExportedAndImported() {
       Start();
       DropOn(0, new[] { Wav(Path.Combine("kit", "snd", "a.wav")) });
       Start();
