@@ -25,7 +25,7 @@ namespace NekoSoundPad {
     bool global = false, restartOnPress = false;
     readonly PadView[] views = new PadView[Logic.CELLS];
     FlowLayoutPanel tabs;
-    Font bold;
+    internal readonly Font Bold;
     TrackBar vol;
     Label status, volLbl;
     Timer tick, toast;
@@ -66,7 +66,7 @@ namespace NekoSoundPad {
     public App() {
       Text = "ネコ効果音ボード";
       Font = new Font("Yu Gothic UI", 9.5f);
-      bold = new Font(Font, FontStyle.Bold);
+      Bold = new Font(Font, FontStyle.Bold);
       BackColor = CREAM;
       ClientSize = new Size(620, 560);
       MinimumSize = new Size(600, 440);
@@ -174,7 +174,7 @@ namespace NekoSoundPad {
       for (int i = 0; i < pages; i++) {
         int k = i;
         var b = Btn(pageNames[i], (s, e) => { page = k; Tabs(); Redraw(); });
-        b.Font = i == page ? bold : Font;
+        b.Font = i == page ? Bold : Font;
         if (i == page) { b.BackColor = AMBER; b.ForeColor = Color.White; }
         int playing = voices.Keys.Count(x => x / Logic.CELLS == i);
         if (playing > 0 && i != page) b.Text += " ♪";

@@ -20,9 +20,7 @@ namespace NekoSoundPad {
     }
 
     protected override void OnPaint(PaintEventArgs e) {
-      using (var bold = new Font(Font, FontStyle.Bold)) Draw(e.Graphics, bold);
-    }
-    void Draw(Graphics g, Font bold) {
+      var g = e.Graphics;
       int idx = app.IdxOf(cell);
       var p = app.PadAt(cell);
       var r = new Rectangle(0, 0, Width - 1, Height - 1);
@@ -34,7 +32,7 @@ namespace NekoSoundPad {
         bool gone = !File.Exists(p.File);
         using (var b = new SolidBrush(gone ? Color.Gainsboro : Color.FromArgb(Logic.ColorOf(p, idx) | unchecked((int)0xFF000000)))) g.FillRectangle(b, r);
         using (var b = new SolidBrush(gone ? App.GRAY : App.INK)) {
-          g.DrawString(gone ? p.Label + "\n（見つかりません）" : p.Label, bold, b, r, mid);
+          g.DrawString(gone ? p.Label + "\n（見つかりません）" : p.Label, app.Bold, b, r, mid);
           string marks = (p.Mode == PlayMode.Loop ? "くり返し " : p.Mode == PlayMode.Hold ? "押す間 " : "") + (p.Bgm ? "BGM " : "") + (p.Volume < 100 ? p.Volume + "%" : "");
           g.DrawString(marks, Font, b, 4, Height - Font.Height - 8);
         }
@@ -45,7 +43,7 @@ namespace NekoSoundPad {
           using (var b = new SolidBrush(App.INK)) g.DrawString("▶ " + left, Font, b, new Rectangle(0, 6, Width - 8, Height), new StringFormat { Alignment = StringAlignment.Far });
         }
       }
-      using (var b = new SolidBrush(App.INK)) g.DrawString(Logic.KEYS[cell].ToString(), bold, b, 7, 6);
+      using (var b = new SolidBrush(App.INK)) g.DrawString(Logic.KEYS[cell].ToString(), app.Bold, b, 7, 6);
     }
 
     protected override void OnMouseDown(MouseEventArgs e) {
